@@ -369,7 +369,7 @@ namespace torlaro
             {
                 await Task.Delay(100);
                 Log(LogLevel.Info, "AntiCheat starting...");
-                _localApp = GetLocalName(); 
+                _localApp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GetLocalName());
                 
                 Log(LogLevel.Info, $"Running on architecture: {RuntimeInformation.ProcessArchitecture}, using {_localApp}");
                 // The process bitness must match the OS. A 32-bit process on 64-bit Windows is
@@ -380,8 +380,8 @@ namespace torlaro
                     return;
                 }
 
-                // The existence check and the hash resolve this relative name against the current
-                // directory.
+                // The existence check, the hash and the start all use this path in the launcher's
+                // own folder.
                 if (!File.Exists(_localApp))
                 {
                     ShowErrorAndClose($"{_localApp} is missing. Exiting.");
