@@ -433,9 +433,9 @@ namespace torlaro
             if (string.IsNullOrEmpty(exePath)) return;
 
             var watchdogPath = Path.Combine(AppDataFolder, "torlaro-watchdog.exe");
-            // The copy is made only when absent. An existing watchdog copy is kept even if the
-            // launcher executable changes.
-            if (!File.Exists(watchdogPath))
+            // The copy is made when absent, and made again when the launcher executable has
+            // changed since, so an updated launcher never starts an old watchdog.
+            if (!File.Exists(watchdogPath) || ComputeSha256(watchdogPath) != ComputeSha256(exePath))
             {
                 File.Copy(exePath, watchdogPath, true);
             }
