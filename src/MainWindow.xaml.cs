@@ -524,7 +524,7 @@ namespace torlaro
 
             // Exited is raised off the UI thread, so window work goes through the Dispatcher.
             // Cancelling the token stops both monitors.
-            _appProcess.Exited += new EventHandler(async (s, e) =>
+            _appProcess.Exited += async (s, e) =>
             {
                 Log(LogLevel.Info, _localApp + " exited.");
                 _dllMonitorCts?.Cancel();
@@ -540,7 +540,7 @@ namespace torlaro
 
                     Close();
                 });
-            });
+            };
 
             try
             {
