@@ -700,8 +700,8 @@ namespace torlaro
         {
             using var sha256 = SHA256.Create();
             using var stream = File.OpenRead(filePath);
-            // Hex text with dashes removed and lowercased. For example, bytes 3F A0 become "3f-a0"
-            // style "3FA0" and then "3fa0". A full SHA-256 gives 64 characters.
+            // Hex text with dashes removed and lowercased. For example, bytes 3F A0 become "3F-A0",
+            // then "3FA0" and then "3fa0". A full SHA-256 gives 64 characters.
             return BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
 
